@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Rebus.Bus;
 using Rebus.Config;
 using Rebus.Pipeline;
+using Rebus.Retry.Simple;
 using Rebus.Sagas;
 using Rebus.Serilog;
 using Rebus.ServiceProvider;
@@ -58,7 +59,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Extensions
                 var deadLetterService = useDefaultErrorQueue ? "Brirelia.DeadLetter" : "Brirelia." + serviceName + ".Error";
 
                 c.EnableDiagnosticSources();
-                c.SimpleRetryStrategy(deadLetterService, 2, secondLevelRetriesEnabled: true, int.MaxValue, 10);
+                c.RetryStrategy(deadLetterService, 2, secondLevelRetriesEnabled: true, int.MaxValue, 10);
                 c.AddBrireliaIncomingSteps(provider, skipInvalidTenant);
                 optionsConf?.Invoke(c, provider);
 

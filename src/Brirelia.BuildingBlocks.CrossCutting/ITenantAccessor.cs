@@ -1,0 +1,7 @@
+namespace Brirelia.BuildingBlocks.CrossCutting
+{
+    public interface ITenantAccessor
+    {
+        Tenant Tenant { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brirelia.BuildingBlocks.CrossCutting
+{
+    public class TenantAccessor : ITenantAccessor
+    {
+        public Tenant Tenant { get; set; }
+    }
+}
