@@ -8,44 +8,39 @@ using Rebus.Pipeline;
 
 namespace Rebus.Config
 {
-    public static class DiagnosticsConfigurationExtensions
+    public class DiagnosticsStep : IIncomingStep, IOutgoingStep
     {
         private const string ActivityIdHeader = "traceparent";
 
-        public static OptionsConfigurer EnableDiagnosticSources(this OptionsConfigurer configurer)
+        public async Task Process(IncomingStepContext context, Func<Task> next)
         {
+            using var activity = new Activity("Rebus.Process");
+            if (context.Load<TransportMessage>().Headers.TryGetValue(ActivityIdHeader, out var parentId))
+            {
+                activity.SetParentId(parentId);
+            }
+            activity.Start();
+            await next();
+        }
+
+        public Task Process(OutgoingStepContext context, Func<Task> next)
+        {
+            if (Activity.Current is not null)
+            {
+                context.Load<TransportMessage>().Headers[ActivityIdHeader] = Activity.Current.Id;
+            }
+            return next();
+        }
+    }
+
+    public static class DiagnosticsConfigurationExtensions
+    {
+        public static void EnableDiagnosticSources(this OptionsConfigurer configurer)
+        {
+            var step = new DiagnosticsStep();
             configurer.Decorate<IPipeline>(c => new PipelineStepConcatenator(c.Get<IPipeline>())
-                .OnReceive(new ActivityIncomingStep(), PipelineAbsolutePosition.Front)
-                .OnSend(new ActivityOutgoingStep(), PipelineAbsolutePosition.Back));
-            return configurer;
-        }
-
-        private class ActivityIncomingStep : IIncomingStep
-        {
-            public async Task Process(IncomingStepContext context, Func<Task> next)
-            {
-                var message = context.Load<TransportMessage>();
-                using var activity = new Activity("Rebus.Process");
-                if (message.Headers.TryGetValue(ActivityIdHeader, out var parentId))
-                {
-                    activity.SetParentId(parentId);
-                }
-                activity.Start();
-                await next();
-            }
-        }
-
-        private class ActivityOutgoingStep : IOutgoingStep
-        {
-            public Task Process(OutgoingStepContext context, Func<Task> next)
-            {
-                var message = context.Load<TransportMessage>();
-                if (Activity.Current is not null)
-                {
-                    message.Headers[ActivityIdHeader] = Activity.Current.Id;
-                }
-                return next();
-            }
+                .OnReceive(step, PipelineAbsolutePosition.Front)
+                .OnSend(step, PipelineAbsolutePosition.Back));
         }
     }
 }

@@ -19,25 +19,37 @@ namespace Rebus.Config
     {
     }
 
-    public class EventConfigurer
+    public class EventConfigurer : IOutgoingStep, IIncomingStep
     {
+        private IBus _bus;
+
         public event MessageSentEventHandler BeforeMessageSent;
 
         public event MessageHandledEventHandler BeforeMessageHandled;
 
-        internal IBus Bus { get; set; }
-
-        internal async Task RaiseBeforeMessageSent(Message message, OutgoingStepContext context)
+        public async Task Process(OutgoingStepContext context, Func<Task> next)
         {
+            var message = context.Load<Message>();
             foreach (MessageSentEventHandler handler in BeforeMessageSent?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
-                await handler(Bus, message.Headers, message.Body, context);
+                await handler(_bus, message.Headers, message.Body, context);
             }
+            await next();
         }
 
-        internal void RaiseBeforeMessageHandled(Message message, IncomingStepContext context)
+        public Task Process(IncomingStepContext context, Func<Task> next)
         {
-            BeforeMessageHandled?.Invoke(Bus, message.Headers, message.Body, context, new MessageHandledEventHandlerArgs());
+            var message = context.Load<Message>();
+            BeforeMessageHandled?.Invoke(_bus, message.Headers, message.Body, context, new MessageHandledEventHandlerArgs());
+            return next();
+        }
+
+        internal void Register(OptionsConfigurer options)
+        {
+            options.Decorate<IBus>(c => _bus = c.Get<IBus>());
+            options.Decorate<IPipeline>(c => new PipelineStepInjector(c.Get<IPipeline>())
+                .OnSend(this, PipelineRelativePosition.Before, typeof(SerializeOutgoingMessageStep))
+                .OnReceive(this, PipelineRelativePosition.Before, typeof(DispatchIncomingMessageStep)));
         }
     }
 
@@ -47,39 +59,7 @@ namespace Rebus.Config
         {
             var events = new EventConfigurer();
             configure(events);
-            return configurer.Options(o =>
-            {
-                o.Decorate<IBus>(c => events.Bus = c.Get<IBus>());
-                o.Decorate<IPipeline>(c => new PipelineStepInjector(c.Get<IPipeline>())
-                    .OnSend(new BeforeMessageSentStep(events), PipelineRelativePosition.Before, typeof(SerializeOutgoingMessageStep))
-                    .OnReceive(new BeforeMessageHandledStep(events), PipelineRelativePosition.Before, typeof(DispatchIncomingMessageStep)));
-            });
-        }
-
-        private class BeforeMessageSentStep : IOutgoingStep
-        {
-            private readonly EventConfigurer _events;
-
-            public BeforeMessageSentStep(EventConfigurer events) => _events = events;
-
-            public async Task Process(OutgoingStepContext context, Func<Task> next)
-            {
-                await _events.RaiseBeforeMessageSent(context.Load<Message>(), context);
-                await next();
-            }
-        }
-
-        private class BeforeMessageHandledStep : IIncomingStep
-        {
-            private readonly EventConfigurer _events;
-
-            public BeforeMessageHandledStep(EventConfigurer events) => _events = events;
-
-            public Task Process(IncomingStepContext context, Func<Task> next)
-            {
-                _events.RaiseBeforeMessageHandled(context.Load<Message>(), context);
-                return next();
-            }
+            return configurer.Options(events.Register);
         }
     }
 }

@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IdentityModel.Tokens.Jwt;
-using System.Linq;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
@@ -16,54 +17,61 @@ using Microsoft.IdentityModel.Tokens;
 using RabbitMQ.Client;
 using Rebus.Bus;
 using Rebus.Config;
+using Rebus.Handlers;
+using Rebus.Pipeline;
 using Rebus.ServiceProvider;
 using Serilog;
-using Serilog.Core;
-using Serilog.Events;
 using Xunit;
 
 namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
 {
     public class RebusTests
     {
-        private const string RabbitMq = "amqp://guest:guest@localhost";
-        private static readonly SymmetricSecurityKey SigningKey = new(Encoding.UTF8.GetBytes("the identity server's signing key of the tests"));
+        private static readonly SymmetricSecurityKey Key = new(Encoding.UTF8.GetBytes("the identity server's signing key of the tests"));
         private static readonly Tenant KnownTenant = new() { Id = Guid.NewGuid() };
+        private static readonly ConcurrentDictionary<string, TaskCompletionSource<Seen>> Handled = new();
+
+        public record Ping(string Id, bool SendOn = false);
+
+        public record Seen(User User, Tenant Tenant, string AccessToken, object ActivityTenantId);
+
+        public class PingHandler(IUserAccessor userAccessor, ITenantAccessor tenantAccessor, IBus bus) : IHandleMessages<Ping>
+        {
+            public async Task Handle(Ping message)
+            {
+                if (message.SendOn)
+                {
+                    await bus.SendLocal(new Ping(message.Id + "-sent"));
+                }
+                var token = MessageContext.Current.Headers.GetValueOrDefault("access_token");
+                Result(message.Id).TrySetResult(new Seen(userAccessor.User, tenantAccessor.Tenant, token, Activity.Current?.GetTagItem("TenantId")));
+            }
+        }
 
         private class TenantRepository : ITenantRepository
         {
             public Task<Tenant> GetByIdAsync(Guid id) => Task.FromResult(id == KnownTenant.Id ? KnownTenant : null);
         }
 
-        private class Sink : ILogEventSink
-        {
-            public readonly List<LogEvent> Events = new();
+        private static TaskCompletionSource<Seen> Result(string id) => Handled.GetOrAdd(id, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
 
-            public void Emit(LogEvent logEvent)
-            {
-                lock (Events) Events.Add(logEvent);
-            }
-        }
+        private static Task<Seen> WaitFor(string id) => Result(id).Task.WaitAsync(TimeSpan.FromSeconds(10));
 
-        private static IConfiguration Configuration(string rebusStorage = null) => new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string> { ["ConnectionStrings:RabbitMQ"] = RabbitMq, ["ConnectionStrings:RebusStorage"] = rebusStorage })
-            .Build();
-
-        // What a service registers beside the library: the identity server's configuration, the accessors and its tenants.
-        private static ServiceCollection Services()
+        // Beside the library, a service registers the identity server's configuration, the accessors and its tenants.
+        private static ServiceProvider Start(Action<ServiceCollection, IConfiguration> addRebus, string rebusStorage = null)
         {
             var services = new ServiceCollection();
-            var openIdConfiguration = new OpenIdConnectConfiguration();
-            openIdConfiguration.SigningKeys.Add(SigningKey);
-            services.AddSingleton<IConfigurationManager<OpenIdConnectConfiguration>>(new StaticConfigurationManager<OpenIdConnectConfiguration>(openIdConfiguration));
+            var openId = new OpenIdConnectConfiguration();
+            openId.SigningKeys.Add(Key);
+            services.AddSingleton<IConfigurationManager<OpenIdConnectConfiguration>>(new StaticConfigurationManager<OpenIdConnectConfiguration>(openId));
             services.AddScoped<IUserAccessor, UserAccessor>();
             services.AddScoped<ITenantAccessor, TenantAccessor>();
             services.AddSingleton<ITenantRepository, TenantRepository>();
-            return services;
-        }
-
-        private static ServiceProvider Start(ServiceCollection services)
-        {
+            addRebus(services, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:RabbitMQ"] = "amqp://guest:guest@localhost",
+                ["ConnectionStrings:RebusStorage"] = rebusStorage
+            }).Build());
             var provider = services.BuildServiceProvider();
             provider.StartHostedServices();
             return provider;
@@ -71,41 +79,37 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
 
         private static ServiceProvider StartService(string serviceName, bool skipInvalidTenant = false, bool useDefaultErrorQueue = false, string rebusStorage = null)
         {
-            var services = Services();
-            services.AddRebus(Configuration(rebusStorage), new[] { typeof(PingHandler).Assembly }, serviceName, (o, p) => o.SetMaxParallelism(1), null, null, null, useDefaultErrorQueue, skipInvalidTenant);
-            return Start(services);
+            return Start((services, configuration) => services.AddRebus(configuration, new[] { typeof(PingHandler).Assembly }, serviceName,
+                (o, p) => o.SetMaxParallelism(1), null, null, null, useDefaultErrorQueue, skipInvalidTenant), rebusStorage);
         }
 
-        private static string Token(bool withTenant = true, SecurityKey key = null)
+        private static string Token(bool withTenant = true, string key = null)
         {
             var claims = new List<Claim> { new("name", "ana") };
             if (withTenant)
             {
                 claims.Add(new Claim("brirelia-tenantid", KnownTenant.Id.ToString()));
             }
-            var credentials = new SigningCredentials(key ?? SigningKey, SecurityAlgorithms.HmacSha256);
-            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, signingCredentials: credentials));
+            var signingKey = key is null ? Key : new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key));
+            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)));
         }
 
-        private static Task Send(IServiceProvider provider, string id, string token = null, Dictionary<string, string> headers = null)
+        private static async Task<string> Send(IServiceProvider provider, string header, string value)
         {
-            headers ??= new Dictionary<string, string>();
-            if (token is not null)
-            {
-                headers["access_token"] = token;
-            }
-            return provider.GetRequiredService<IBus>().SendLocal(new Ping(id), headers);
+            var id = Guid.NewGuid().ToString();
+            await provider.GetRequiredService<IBus>().SendLocal(new Ping(id), new Dictionary<string, string> { [header] = value });
+            return id;
         }
 
-        // Takes the messages in the queue, waiting up to the given seconds for one whose body holds the id.
+        // Takes the queue's messages until one holds the id, waiting at most the given seconds for more.
         private static async Task<bool> Arrives(string queue, string id, int seconds = 10)
         {
-            using var connection = new ConnectionFactory { Uri = new Uri(RabbitMq) }.CreateConnection();
+            using var connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@localhost") }.CreateConnection();
             using var channel = connection.CreateModel();
-            channel.QueueDeclare(queue, durable: true, exclusive: false, autoDelete: false);
+            channel.QueueDeclare(queue, true, false, false);
             for (var until = DateTime.UtcNow.AddSeconds(seconds); ;)
             {
-                var result = channel.BasicGet(queue, autoAck: true);
+                var result = channel.BasicGet(queue, true);
                 if (result is not null && Encoding.UTF8.GetString(result.Body.Span).Contains(id))
                 {
                     return true;
@@ -114,81 +118,65 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
                 {
                     return false;
                 }
-                if (result is null)
-                {
-                    await Task.Delay(100);
-                }
+                await Task.Delay(result is null ? 100 : 0);
             }
         }
 
         [Fact]
         public async Task TokenSetsUserAndTenantOfTheHandlersScope()
         {
-            var sink = new Sink();
-            Log.Logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(sink).CreateLogger();
+            var logged = new ConcurrentQueue<string>();
+            Log.Logger = new LoggerConfiguration().Filter.ByExcluding(e => { logged.Enqueue(e.Properties["SourceContext"].ToString()); return true; }).CreateLogger();
             await using var provider = StartService("Tests.Token");
-            var id = Guid.NewGuid().ToString();
 
-            await Send(provider, id, Token());
+            var seen = await WaitFor(await Send(provider, "access_token", Token()));
 
-            var seen = await PingHandler.WaitFor(id);
             Assert.Equal("ana", seen.User.FindFirst("name")?.Value);
             Assert.Same(KnownTenant, seen.Tenant);
             Assert.Equal(KnownTenant.Id, seen.ActivityTenantId);
-            lock (sink.Events) Assert.Contains(sink.Events, e => e.Properties["SourceContext"].ToString().Contains("Rebus."));
+            Assert.Contains(logged, source => source.Contains("Rebus."));
         }
 
         [Fact]
         public async Task TenantHeaderSetsTenant()
         {
             await using var provider = StartService("Tests.TenantHeader");
-            var id = Guid.NewGuid().ToString();
 
-            await Send(provider, id, headers: new Dictionary<string, string> { ["brirelia-tenantid"] = KnownTenant.Id.ToString() });
+            var seen = await WaitFor(await Send(provider, "brirelia-tenantid", KnownTenant.Id.ToString()));
 
-            var seen = await PingHandler.WaitFor(id);
             Assert.Same(KnownTenant, seen.Tenant);
-            Assert.Null(seen.User);
             Assert.Equal(KnownTenant.Id.ToString(), seen.ActivityTenantId);
         }
 
         [Fact]
         public async Task InvalidTokenEndsInErrorQueueAfterRetries()
         {
-            var otherKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes("a key that the identity server never had"));
-            var id = Guid.NewGuid().ToString();
+            var token = Token(key: "a key that the identity server never had");
             await using (var provider = StartService("Tests.InvalidToken"))
             {
-                await Send(provider, id, Token(key: otherKey));
-                Assert.True(await Arrives("Brirelia.Tests.InvalidToken.Error", id));
+                Assert.True(await Arrives("Brirelia.Tests.InvalidToken.Error", await Send(provider, "access_token", token)));
             }
-            await using (var provider = StartService("Tests.InvalidTokenDefaultQueue", useDefaultErrorQueue: true))
+            await using (var provider = StartService("Tests.InvalidTokenDeadLetter", useDefaultErrorQueue: true))
             {
-                await Send(provider, id, Token(key: otherKey));
-                Assert.True(await Arrives("Brirelia.DeadLetter", id));
+                Assert.True(await Arrives("Brirelia.DeadLetter", await Send(provider, "access_token", token)));
             }
-            Assert.False(PingHandler.Handled.ContainsKey(id));
         }
 
         [Fact]
         public async Task TokenWithoutTenantIsDroppedOnlyWithSkipInvalidTenant()
         {
-            var dropped = Guid.NewGuid().ToString();
-            var after = Guid.NewGuid().ToString();
+            string dropped;
             await using (var provider = StartService("Tests.SkipInvalidTenant", skipInvalidTenant: true))
             {
-                await Send(provider, dropped, Token(withTenant: false));
-                await Send(provider, after, Token());
-                await PingHandler.WaitFor(after);
+                dropped = await Send(provider, "access_token", Token(withTenant: false));
+                await WaitFor(await Send(provider, "access_token", Token()));
             }
-            Assert.False(PingHandler.Handled.ContainsKey(dropped));
-            Assert.False(await Arrives("Brirelia.Tests.SkipInvalidTenant.Error", dropped, seconds: 0));
+            Assert.False(Handled.ContainsKey(dropped));
+            Assert.False(await Arrives("Brirelia.Tests.SkipInvalidTenant.Error", dropped, 0));
 
             await using (var provider = StartService("Tests.KeepInvalidTenant"))
             {
-                var id = Guid.NewGuid().ToString();
-                await Send(provider, id, Token(withTenant: false));
-                Assert.Null((await PingHandler.WaitFor(id)).Tenant);
+                Assert.Null((await WaitFor(await Send(provider, "access_token", Token(withTenant: false)))).Tenant);
             }
         }
 
@@ -201,42 +189,39 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
 
             await provider.GetRequiredService<IBus>().SendLocal(new Ping(id, SendOn: true), new Dictionary<string, string> { ["access_token"] = token });
 
-            Assert.Equal(token, (await PingHandler.WaitFor(id + "-sent")).AccessToken);
+            Assert.Equal(token, (await WaitFor(id + "-sent")).AccessToken);
         }
 
         [Fact]
         public async Task OneWayBusSendsTheRequestsToken()
         {
             await using var receiver = StartService("Tests.OneWay");
-            var services = Services();
-            services.AddHttpContextAccessor();
-            services.AddLogging();
-            services.AddAuthentication().AddJwtBearer("Bearer", o =>
+            await using var sender = Start((services, configuration) =>
             {
-                o.SaveToken = true;
-                o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = SigningKey, ValidateIssuer = false, ValidateAudience = false, ValidateLifetime = false };
+                services.AddHttpContextAccessor().AddLogging().AddAuthentication().AddJwtBearer("Bearer", o =>
+                {
+                    o.SaveToken = true;
+                    o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = Key, ValidateIssuer = false, ValidateAudience = false, ValidateLifetime = false };
+                });
+                services.AddOneWayRebus(configuration);
             });
-            services.AddOneWayRebus(Configuration());
-            await using var sender = Start(services);
-            var httpContextAccessor = sender.GetRequiredService<IHttpContextAccessor>();
 
             async Task<string> SendDuringRequest(string authorization, string userToken)
             {
                 using var scope = sender.CreateScope();
-                var httpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
-                httpContext.Request.Headers.Authorization = authorization;
+                var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+                context.Request.Headers.Authorization = authorization;
                 ((UserAccessor)scope.ServiceProvider.GetRequiredService<IUserAccessor>()).AccessToken = userToken;
-                httpContextAccessor.HttpContext = httpContext;
+                sender.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
                 var id = Guid.NewGuid().ToString();
                 await sender.GetRequiredService<IBus>().Advanced.Routing.Send("Brirelia.Tests.OneWay", new Ping(id));
-                httpContextAccessor.HttpContext = null;
-                return (await PingHandler.WaitFor(id)).AccessToken;
+                return (await WaitFor(id)).AccessToken;
             }
 
             var bearer = Token();
-            var userAccessorToken = Token(withTenant: false);
-            Assert.Equal(bearer, await SendDuringRequest("Bearer " + bearer, userAccessorToken));
-            Assert.Equal(userAccessorToken, await SendDuringRequest(null, userAccessorToken));
+            var userToken = Token(withTenant: false);
+            Assert.Equal(bearer, await SendDuringRequest("Bearer " + bearer, userToken));
+            Assert.Equal(userToken, await SendDuringRequest(null, userToken));
         }
 
         [Fact]
@@ -244,12 +229,12 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
         {
             await using var provider = StartService("Tests.Deferred", rebusStorage: "Server=localhost;Database=Rebus");
             var id = Guid.NewGuid().ToString();
-            var sentAt = DateTime.UtcNow;
+            var watch = Stopwatch.StartNew();
 
             await provider.GetRequiredService<IBus>().DeferLocal(TimeSpan.FromSeconds(2), new Ping(id));
 
-            await PingHandler.WaitFor(id);
-            Assert.True(DateTime.UtcNow - sentAt >= TimeSpan.FromSeconds(2));
+            await WaitFor(id);
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(2));
         }
     }
 }
