@@ -94,10 +94,10 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
             return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)));
         }
 
-        private static async Task<string> Send(IServiceProvider provider, string header, string value)
+        private static async Task<string> Send(IServiceProvider provider, string header, string value, bool sendOn = false)
         {
             var id = Guid.NewGuid().ToString();
-            await provider.GetRequiredService<IBus>().SendLocal(new Ping(id), new Dictionary<string, string> { [header] = value });
+            await provider.GetRequiredService<IBus>().SendLocal(new Ping(id, sendOn), new Dictionary<string, string> { [header] = value });
             return id;
         }
 
@@ -114,11 +114,14 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
                 {
                     return true;
                 }
-                if (result is null && DateTime.UtcNow >= until)
+                if (result is null)
                 {
-                    return false;
+                    if (DateTime.UtcNow >= until)
+                    {
+                        return false;
+                    }
+                    await Task.Delay(100);
                 }
-                await Task.Delay(result is null ? 100 : 0);
             }
         }
 
@@ -184,10 +187,9 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
         public async Task MessageSentByHandlerCarriesTheHandledToken()
         {
             await using var provider = StartService("Tests.SentByHandler");
-            var id = Guid.NewGuid().ToString();
             var token = Token();
 
-            await provider.GetRequiredService<IBus>().SendLocal(new Ping(id, SendOn: true), new Dictionary<string, string> { ["access_token"] = token });
+            var id = await Send(provider, "access_token", token, sendOn: true);
 
             Assert.Equal(token, (await WaitFor(id + "-sent")).AccessToken);
         }
