@@ -53,7 +53,12 @@ namespace Rebus.Config
         public override void CreateQueue(string address)
         {
             using var channel = _connection.CreateModel();
-            channel.QueueDeclare(address, durable: true, exclusive: false, autoDelete: false);
+            Declare(channel, address);
+        }
+
+        private static void Declare(IModel channel, string queue)
+        {
+            channel.QueueDeclare(queue, durable: true, exclusive: false, autoDelete: false);
         }
 
         protected override Task SendOutgoingMessages(IEnumerable<OutgoingTransportMessage> outgoingMessages, ITransactionContext context)
@@ -61,7 +66,7 @@ namespace Rebus.Config
             using var channel = _connection.CreateModel();
             foreach (var outgoing in outgoingMessages)
             {
-                channel.QueueDeclare(outgoing.DestinationAddress, durable: true, exclusive: false, autoDelete: false);
+                Declare(channel, outgoing.DestinationAddress);
                 var properties = channel.CreateBasicProperties();
                 properties.Persistent = true;
                 properties.Headers = outgoing.TransportMessage.Headers.ToDictionary(h => h.Key, h => (object)h.Value);

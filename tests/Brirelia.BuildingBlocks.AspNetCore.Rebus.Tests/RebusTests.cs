@@ -27,6 +27,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
 {
     public class RebusTests
     {
+        private const string RabbitMq = "amqp://guest:guest@localhost";
         private static readonly SymmetricSecurityKey Key = new(Encoding.UTF8.GetBytes("the identity server's signing key of the tests"));
         private static readonly Tenant KnownTenant = new() { Id = Guid.NewGuid() };
         private static readonly ConcurrentDictionary<string, TaskCompletionSource<Seen>> Handled = new();
@@ -69,7 +70,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
             services.AddSingleton<ITenantRepository, TenantRepository>();
             addRebus(services, new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
-                ["ConnectionStrings:RabbitMQ"] = "amqp://guest:guest@localhost",
+                ["ConnectionStrings:RabbitMQ"] = RabbitMq,
                 ["ConnectionStrings:RebusStorage"] = rebusStorage
             }).Build());
             var provider = services.BuildServiceProvider();
@@ -104,7 +105,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
         // Takes the queue's messages until one holds the id, waiting at most the given seconds for more.
         private static async Task<bool> Arrives(string queue, string id, int seconds = 10)
         {
-            using var connection = new ConnectionFactory { Uri = new Uri("amqp://guest:guest@localhost") }.CreateConnection();
+            using var connection = new ConnectionFactory { Uri = new Uri(RabbitMq) }.CreateConnection();
             using var channel = connection.CreateModel();
             channel.QueueDeclare(queue, true, false, false);
             for (var until = DateTime.UtcNow.AddSeconds(seconds); ;)
