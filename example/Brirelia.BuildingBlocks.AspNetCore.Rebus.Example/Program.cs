@@ -24,15 +24,15 @@ var configuration = builder.Configuration;
 var tenantIds = configuration.GetSection("Tenants").Get<Guid[]>();
 
 // Stand-in for the identity server, a sign-in service that is not rebuilt: its configuration holds the SigningKey,
-// which JwtBearer checks the requests' tokens with, and which signs the token logged at start.
+// which JwtBearer checks the requests' tokens with, and which signs the token logged at start, good for an hour.
 var signingKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["SigningKey"]));
-var openIdConfiguration = new OpenIdConnectConfiguration();
+var openIdConfiguration = new OpenIdConnectConfiguration { Issuer = "the example's identity server" };
 openIdConfiguration.SigningKeys.Add(signingKey);
 builder.Services.AddSingleton<IConfigurationManager<OpenIdConnectConfiguration>>(new StaticConfigurationManager<OpenIdConnectConfiguration>(openIdConfiguration));
 builder.Services.AddAuthentication().AddJwtBearer("Bearer", o =>
 {
     o.SaveToken = true;
-    o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = signingKey, ValidateIssuer = false, ValidateAudience = false, ValidateLifetime = false };
+    o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = signingKey, ValidIssuer = openIdConfiguration.Issuer, ValidateAudience = false };
 });
 builder.Services.AddAuthorization();
 builder.Services.AddHttpContextAccessor();
@@ -58,7 +58,7 @@ app.MapPost("/messages", async (string text, IBus bus) =>
 }).RequireAuthorization();
 
 var claims = new[] { new Claim("name", "ana"), new Claim("brirelia-tenantid", tenantIds[0].ToString()) };
-var token = new JwtSecurityToken(claims: claims, signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256));
+var token = new JwtSecurityToken(openIdConfiguration.Issuer, null, claims, null, DateTime.UtcNow.AddHours(1), new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256));
 Log.Information("Token to try the service with: {Token}", new JwtSecurityTokenHandler().WriteToken(token));
 app.Run();
 

@@ -28,6 +28,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
     public class RebusTests
     {
         private const string RabbitMq = "amqp://guest:guest@localhost";
+        private const string Issuer = "the identity server of the tests";
         private static readonly SymmetricSecurityKey Key = new(Encoding.UTF8.GetBytes("the identity server's signing key of the tests"));
         private static readonly Tenant KnownTenant = new() { Id = Guid.NewGuid() };
         private static readonly ConcurrentDictionary<string, TaskCompletionSource<Seen>> Handled = new();
@@ -62,7 +63,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
         private static ServiceProvider Start(Action<ServiceCollection, IConfiguration> addRebus, string rebusStorage = null)
         {
             var services = new ServiceCollection();
-            var openId = new OpenIdConnectConfiguration();
+            var openId = new OpenIdConnectConfiguration { Issuer = Issuer };
             openId.SigningKeys.Add(Key);
             services.AddSingleton<IConfigurationManager<OpenIdConnectConfiguration>>(new StaticConfigurationManager<OpenIdConnectConfiguration>(openId));
             services.AddScoped<IUserAccessor, UserAccessor>();
@@ -84,7 +85,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
                 (o, p) => o.SetMaxParallelism(1), null, null, null, useDefaultErrorQueue, skipInvalidTenant), rebusStorage);
         }
 
-        private static string Token(bool withTenant = true, string key = null)
+        private static string Token(bool withTenant = true, string key = null, string issuer = Issuer, int minutes = 5)
         {
             var claims = new List<Claim> { new("name", "ana") };
             if (withTenant)
@@ -92,7 +93,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
                 claims.Add(new Claim("brirelia-tenantid", KnownTenant.Id.ToString()));
             }
             var signingKey = key is null ? Key : new SymmetricSecurityKey(Encoding.UTF8.GetBytes(key));
-            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(claims: claims, signingCredentials: new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)));
+            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(issuer, null, claims, null, DateTime.UtcNow.AddMinutes(minutes), new SigningCredentials(signingKey, SecurityAlgorithms.HmacSha256)));
         }
 
         private static async Task<string> Send(IServiceProvider provider, string header, string value, bool sendOn = false)
@@ -158,7 +159,10 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
             var token = Token(key: "a key that the identity server never had");
             await using (var provider = StartService("Tests.InvalidToken"))
             {
-                Assert.True(await Arrives("Brirelia.Tests.InvalidToken.Error", await Send(provider, "access_token", token)));
+                foreach (var invalid in new[] { token, Token(minutes: -10), Token(issuer: "another identity server") })
+                {
+                    Assert.True(await Arrives("Brirelia.Tests.InvalidToken.Error", await Send(provider, "access_token", invalid)));
+                }
             }
             await using (var provider = StartService("Tests.InvalidTokenDeadLetter", useDefaultErrorQueue: true))
             {
@@ -204,7 +208,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Tests
                 services.AddHttpContextAccessor().AddLogging().AddAuthentication().AddJwtBearer("Bearer", o =>
                 {
                     o.SaveToken = true;
-                    o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = Key, ValidateIssuer = false, ValidateAudience = false, ValidateLifetime = false };
+                    o.TokenValidationParameters = new TokenValidationParameters { IssuerSigningKey = Key, ValidIssuer = Issuer, ValidateAudience = false };
                 });
                 services.AddOneWayRebus(configuration);
             });

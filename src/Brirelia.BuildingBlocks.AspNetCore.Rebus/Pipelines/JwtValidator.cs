@@ -23,8 +23,9 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Pipelines
 
             var validationParameters = new TokenValidationParameters
             {
-                ValidateLifetime = false,
-                ValidateIssuer = false,
+                ValidateLifetime = true,
+                ValidateIssuer = true,
+                ValidIssuer = openIdConfig.Issuer,
                 ValidateAudience = false,
                 IssuerSigningKeys = openIdConfig.SigningKeys
             };
