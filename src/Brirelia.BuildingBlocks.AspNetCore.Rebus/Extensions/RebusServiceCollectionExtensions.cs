@@ -92,9 +92,7 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Extensions
 
                     if (MessageContext.Current is not null)
                     {
-                        var currentMessageHeaders = MessageContext.Current.Headers;
-                        accessToken = currentMessageHeaders.GetValueOrDefault("access_token");
-                        accessToken ??= MessageContext.Current.Headers.GetValueOrDefault("access_token");
+                        accessToken = MessageContext.Current.Headers.GetValueOrDefault("access_token");
                     }
                     else if (httpAccessor?.HttpContext is not null)
                     {
