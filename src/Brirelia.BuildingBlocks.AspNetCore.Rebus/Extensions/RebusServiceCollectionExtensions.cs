@@ -56,10 +56,10 @@ namespace Brirelia.BuildingBlocks.AspNetCore.Rebus.Extensions
                     })
             .Options(c =>
             {
-                var deadLetterService = useDefaultErrorQueue ? "Brirelia.DeadLetter" : "Brirelia." + serviceName + ".Error";
+                var errorQueueName = useDefaultErrorQueue ? "Brirelia.DeadLetter" : "Brirelia." + serviceName + ".Error";
 
                 c.EnableDiagnosticSources();
-                c.RetryStrategy(deadLetterService, 2, secondLevelRetriesEnabled: true, int.MaxValue, 10);
+                c.RetryStrategy(errorQueueName, 2, secondLevelRetriesEnabled: true, int.MaxValue, RetryStrategySettings.DefaultErrorTrackingMaxAgeMinutes);
                 c.AddBrireliaIncomingSteps(provider, skipInvalidTenant);
                 optionsConf?.Invoke(c, provider);
 
